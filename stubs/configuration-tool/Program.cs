@@ -29,8 +29,8 @@ namespace ConfigurationTool
                 return 1;
             }
 
-            // Under Mono with MONO_IOMAP=all the location can read .../config\NAME.exe
-            string location = Assembly.GetExecutingAssembly().Location.Replace('\\', Path.DirectorySeparatorChar);
+            // Under Mono with MONO_IOMAP=all the location can read .../config\NAME.exe, and GetDirectoryName still gives .../config
+            string location = Assembly.GetExecutingAssembly().Location;
             XmlWriterSettings settings = new XmlWriterSettings { Indent = true };
             using (XmlWriter writer = XmlWriter.Create(Path.Combine(Path.GetDirectoryName(location), "sobekcm.config"), settings))
             {
