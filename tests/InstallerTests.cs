@@ -26,8 +26,8 @@ public class InstallerTests
         return site;
     }
 
-    // Runs the example's entry as a user's run does; returns the captions of the boxes shown, each closed
-    // here, and whether the configuration file was there when each showed
+    // Runs the example's entry as a user's run does; returns the captions of the boxes shown, each closed here,
+    // with " (no configuration)" added where the configuration file was not there yet when the box showed
     static List<string> Run(string site, string web = "web", string builder = "builder")
     {
         List<string> boxes = new List<string>();
@@ -43,7 +43,7 @@ public class InstallerTests
                 catch (InvalidOperationException) { continue; }
                 foreach (Form form in open.Where(f => f.IsHandleCreated && seen.Add(f)))
                 {
-                    lock (boxes) boxes.Add(form.Text + (File.Exists(site + "config/sobekcm.config") ? "" : " (no configuration)"));
+                    boxes.Add(form.Text + (File.Exists(site + "config/sobekcm.config") ? "" : " (no configuration)"));
                     form.Invoke(new Action(form.Close));
                 }
             }
